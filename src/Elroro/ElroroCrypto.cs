@@ -410,6 +410,21 @@ namespace CYRIBEX.Crypto.Elroro
 		VCERT_E_OPEN_PROFILES_KEY = 0xE070005Fu, //Ошибка инициализации CAPI
 
 		/// <summary>
+		/// The profile list has no entry at the index asked for: the end of the list.
+		/// </summary>
+		VCERT_E_REGISTRY_SCAN = 0xE0700060u,
+
+		/// <summary>
+		/// A warning: verification ran, but a signature did not pass.
+		/// </summary>
+		VCERT_W_ERROR = 0xA0700001u,
+
+		/// <summary>
+		/// A search found nothing.
+		/// </summary>
+		VCERT_I_NOT_FOUND = 0x60700001u,
+
+		/// <summary>
 		/// Codes from 0x81 up cover sessions, files and objects rather than signature checks.
 		/// </summary>
 		VCERT_E_FIND_SESSION = 0xE0700081u, //Неверно задана сессия

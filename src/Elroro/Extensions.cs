@@ -321,4 +321,19 @@ namespace CYRIBEX.Crypto.Elroro {
       }//if
     }//VerifyNonReadonly
   }//ExtensionCollection
+
+  /// <summary>
+  /// Key usage bits of a certificate, as the native uint keyUsage carries them.
+  /// </summary>
+  public class KeyUsageExtension {
+    public KeyUsageExtension(uint value) {
+      Value = (KeyUsages)value;
+    }//KeyUsageExtension
+
+    public KeyUsages Value { get; set; }
+
+    internal uint _Get() {
+      return (uint)Value;
+    }//_Get
+  }//KeyUsageExtension
 }//namespace CYRIBEX.Crypto.Elroro

@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using CYRIBEX.Crypto.Elroro.Interop;
-using CYRIBEX.Crypto.Xmldsigce;
 
 namespace CYRIBEX.Crypto.Elroro
 {
@@ -18,6 +17,8 @@ namespace CYRIBEX.Crypto.Elroro
 
         static Pki()
         {
+            // ThrowIfFailed decodes the toolkit's error details as Windows-1251.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             SupportedPkiTypesLazy = new Lazy<PkiType[]>(() => GetSupportedTypes().ToArray());
             IsElroroUpToDateLazy = new Lazy<bool>(CheckIsElroroUpToDate);
         }

@@ -110,6 +110,44 @@ namespace CYRIBEX.Crypto.Elroro.Interop
         internal const int DELETE_ALL_SIGNS = (-1);
         #endregion
 
+        /// <summary>
+        /// The FLAG_ bits above as VerifyParameters._Fill sets them in verify_param_t.flag.
+        /// </summary>
+        internal enum VerifyParameterFlags : uint
+        {
+            Detached = FLAG_DETACHED,
+            DeleteSignature = FLAG_VERIFY_DELSIGN,
+            VerifyKeyUsage = FLAG_VERIFY_KEYUSAGE,
+            VerifyPolicy = FLAG_VERIFY_POLICY,
+            VerifyExtKeyUsage = FLAG_VERIFY_EXTKEYUSAGE,
+            VerifyMinSigns = FLAG_VERIFY_MINSIGNS,
+            NoCrlCheck = FLAG_VERIFY_NOCRLCHECK,
+            NoTimeCheck = FLAG_VERIFY_NOTIMECHECK,
+            NoCacheCertificate = FLAG_VERIFY_NOCACHECERT,
+            UseRevocationTime = FLAG_VERIFY_USEREVTIME
+        }
+
+        /// <summary>
+        /// Per-signature statuses in sign_status_t.status. Each has the number of the matching
+        /// toolkit error, as SignatureVerifyResult lines them up with PkiErrorCode.
+        /// </summary>
+        internal const uint VERR_NO_ERROR = 0x00000000u;
+        internal const uint VERR_GENERIC_ERROR = 0xE0700019u;
+        internal const uint VERR_VERIFY_FAILED = 0xE0700034u;
+        internal const uint VERR_MISSING_CERTIFICATE = 0xE0700035u;
+        internal const uint VERR_EXPIRED_CERT = 0xE0700036u;
+        internal const uint VERR_INVALID_CERT = 0xE0700037u;
+        internal const uint VERR_REVOKED_CERT = 0xE0700039u;
+        internal const uint VERR_UNTRUSTED = 0xE070003Au;
+        internal const uint VERR_CRL_MISSING = 0xE070003Bu;
+        internal const uint VERR_INVALID_CRL = 0xE070003Du;
+        internal const uint VERR_BUILD_CHAIN = 0xE070003Fu;
+        internal const uint VERR_TOO_MUCH_CERT = 0xE0700040u;
+        internal const uint VERR_INVALID_USAGE = 0xE0700041u;
+        internal const uint VERR_INVALID_SIGNATURE = 0xE0700042u;
+        internal const uint VERR_PUBLIC_KEY_NOT_FOUND = 0xE0700043u;
+        internal const uint VERR_CERT_NOT_FOUND = 0xE0700046u;
+
         #region Error code XXX VCERT_H
         /// <summary>
         /// Results are compared as uint because the error codes have the top bit set. In an int
@@ -155,7 +193,24 @@ namespace CYRIBEX.Crypto.Elroro.Interop
         /// belongs to a different flag word.
         /// </summary>
         internal const uint FLAG_POLICY_NOTIMECHECK = 0x00000004;
+
+        internal enum VerifyPolicyParameterFlags : uint
+        {
+            NoTimeCheck = FLAG_POLICY_NOTIMECHECK
+        }
         #endregion 
+
+        #region encrypt_type_t XXX VCERT_H
+        /// <summary>
+        /// Values of encrypted_info_result_t.type. They are uint constants, not enum members,
+        /// because EncryptedInfoResult.Create switches on the uint field.
+        /// </summary>
+        internal static class encrypt_type_t
+        {
+            internal const uint EncryptPkcs7 = 0;
+            internal const uint EncryptPkcs7_Envelope = 1;
+        }
+        #endregion
 
         #region EncryptFlags XXX VCERT_H
         /// <summary>
