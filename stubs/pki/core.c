@@ -450,8 +450,10 @@ static int read_objects(const unsigned char *data, int len, EVP_PKEY **key,
     while (PEM_read_bio(b, &name, &header, &der, &n)) {
         const unsigned char *p = der;
         if (strstr(name, "PRIVATE KEY")) {
+            /* The last key wins, so a key appended to a PSE replaces an earlier one. */
             EVP_PKEY *k = d2i_AutoPrivateKey(NULL, &p, n);
-            if (k && key && !*key) {
+            if (k && key) {
+                EVP_PKEY_free(*key);
                 *key = k;
                 count++;
             } else {

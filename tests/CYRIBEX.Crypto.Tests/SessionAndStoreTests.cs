@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using CYRIBEX.Crypto.Elroro;
 using Xunit;
 
@@ -93,7 +94,12 @@ namespace CYRIBEX.Crypto.Tests
             using (var csp = new ElroroCryptoProvider(PkiType.RSA, profile, PkiInitializeFlags.NoFlag))
             {
                 Assert.Equal(4, csp.AllCertificates.Length);
-                csp.SetHeadCertificate(data.Other.RawData, false);
+                csp.SetHeadCertificate(data.Other.RawData, true);
+            }
+            using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadOnly);
+                Assert.Contains(store.Certificates.Cast<X509Certificate2>(), c => c.Thumbprint == data.Other.Thumbprint);
             }
             using (var pki = Pki.Initialize(PkiType.RSA, profile))
             {
