@@ -68,7 +68,7 @@ namespace CYRIBEX.Crypto.Elroro {
             (VcertInterop.pkcs7_signer_t) Marshal.PtrToStructure(sptr, ss.GetType());
           _signers[i] = new Pkcs7Signer(ref ps);
 
-          sptr = (IntPtr) ((int) sptr + Marshal.SizeOf(ps));
+          sptr += Marshal.SizeOf(ps);
         }//for
       }//if
       if (_recipients_num != 0)
@@ -83,7 +83,7 @@ namespace CYRIBEX.Crypto.Elroro {
             (VcertInterop.pkcs7_recipient_t) Marshal.PtrToStructure(rptr, sr.GetType());
           _recipients[j] = new Pkcs7Recipient(ref ps);
 
-          rptr = (IntPtr) ((int) rptr + Marshal.SizeOf(ps));
+          rptr += Marshal.SizeOf(ps);
         }//for
       }//if
     }//Pkcs7InfoResult
@@ -191,7 +191,7 @@ namespace CYRIBEX.Crypto.Elroro {
         IntPtr ptr = ps.authAttrs;
         for (uint i = 0; i < _authAttr_num; i++) {
           _authAttrs[i] = Marshal.PtrToStringAnsi(Marshal.ReadIntPtr(ptr));
-          ptr = (IntPtr) ((int) ptr + sSize);
+          ptr += sSize;
         }//for
       }//if
       if (_unauthAttr_num != 0) {
@@ -199,7 +199,7 @@ namespace CYRIBEX.Crypto.Elroro {
         IntPtr ptr = ps.unauthAttrs;
         for (uint i = 0; i < _unauthAttr_num; i++) {
           _unauthAttrs[i] = Marshal.PtrToStringAnsi(Marshal.ReadIntPtr(ptr));
-          ptr = (IntPtr) ((int) ptr + sSize);
+          ptr += sSize;
         }//for
       }//if
 

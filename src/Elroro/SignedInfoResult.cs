@@ -74,8 +74,7 @@ namespace CYRIBEX.Crypto.Elroro
                 // The native element is destroyed right after it is copied. This frees memory it
                 // refers to, so the native result cannot be read a second time.
                 Marshal.DestroyStructure(pinfos, typeof(VcertInterop.sign_info_t));
-                // The int cast of the pointer only holds in a 32-bit process.
-                pinfos = (IntPtr)((int)pinfos + Marshal.SizeOf(si));
+                pinfos += Marshal.SizeOf(si);
             }
         }
         #endregion
