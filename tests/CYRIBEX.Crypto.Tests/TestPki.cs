@@ -21,7 +21,7 @@ namespace CYRIBEX.Crypto.Tests
         public static readonly TestPki Instance = new TestPki();
 
         public readonly X509Certificate2 Ca, User, Other, Revoked, Untrusted;
-        public readonly RSA UserKey = RSA.Create(2048), OtherKey = RSA.Create(2048);
+        public readonly RSA UserKey = RSA.Create(2048), OtherKey = RSA.Create(2048), UntrustedKey = RSA.Create(2048);
         public readonly byte[] Crl;
 
         private TestPki()
@@ -31,7 +31,7 @@ namespace CYRIBEX.Crypto.Tests
             User = MakeUser("CN=Test User,O=CYRIBEX", UserKey, Ca, now);
             Other = MakeUser("CN=Other User,O=CYRIBEX", OtherKey, Ca, now);
             Revoked = MakeUser("CN=Revoked User,O=CYRIBEX", RSA.Create(2048), Ca, now);
-            Untrusted = MakeUser("CN=Stranger,O=Elsewhere", RSA.Create(2048), MakeCa("CN=Foreign CA", now), now);
+            Untrusted = MakeUser("CN=Stranger,O=Elsewhere", UntrustedKey, MakeCa("CN=Foreign CA", now), now);
             var crl = new CertificateRevocationListBuilder();
             crl.AddEntry(Revoked, now.AddHours(-1), X509RevocationReason.KeyCompromise);
             Crl = crl.Build(Ca, BigInteger.One, now.AddDays(7), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1, now.AddHours(-1));
