@@ -26,6 +26,8 @@ namespace CYRIBEX.Crypto.Tests
 
         private TestPki()
         {
+            // Profiles live in the configuration folder, which .NET names only once it exists.
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
             var now = DateTimeOffset.UtcNow;
             Ca = MakeCa("CN=Test CA,O=CYRIBEX", now);
             User = MakeUser("CN=Test User,O=CYRIBEX", UserKey, Ca, now);
