@@ -173,7 +173,7 @@ char *vc_name(const X509_NAME *name)
     return s;
 }
 
-static char *hex_pairs(const unsigned char *d, size_t n)
+char *vc_hex(const unsigned char *d, size_t n)
 {
     char *s = malloc(n ? n * 3 : 1);
     s[0] = 0;
@@ -191,7 +191,7 @@ char *vc_serial(const ASN1_INTEGER *serial)
         d[n++] = 0;
     else
         BN_bn2bin(bn, d);
-    char *s = hex_pairs(d, n);
+    char *s = vc_hex(d, n);
     free(d);
     BN_free(bn);
     return s;
@@ -200,7 +200,7 @@ char *vc_serial(const ASN1_INTEGER *serial)
 char *vc_keyid(X509 *x)
 {
     const ASN1_OCTET_STRING *id = X509_get0_subject_key_id(x);
-    return id ? hex_pairs(ASN1_STRING_get0_data(id), ASN1_STRING_length(id)) : NULL;
+    return id ? vc_hex(ASN1_STRING_get0_data(id), ASN1_STRING_length(id)) : NULL;
 }
 
 uint32_t vc_time(const ASN1_TIME *t)

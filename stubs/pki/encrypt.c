@@ -104,14 +104,8 @@ static void set_id(alt_certid_t *id, const ASN1_OCTET_STRING *keyid, const X509_
         id->fld1 = vc_name(issuer);
         id->fld2 = vc_serial(serial);
     } else if (keyid) {
-        const unsigned char *d = ASN1_STRING_get0_data(keyid);
-        int n = ASN1_STRING_length(keyid);
-        char *s = malloc(n ? n * 3 : 1);
-        s[0] = 0;
-        for (int i = 0; i < n; i++)
-            sprintf(s + i * 3, i + 1 < n ? "%02X:" : "%02X", d[i]);
         id->type = 1;
-        id->fld1 = s;
+        id->fld1 = vc_hex(ASN1_STRING_get0_data(keyid), ASN1_STRING_length(keyid));
     }
 }
 

@@ -607,13 +607,6 @@ VCERT_API uint32_t VCERT_StrVerifyFinalMem(void *h, verify_param_t *param, void 
 
 /* ---------------------------------------------------------------- signed and PKCS#7 data */
 
-static char *hex(const unsigned char *d, long n)
-{
-    char *h = OPENSSL_buf2hexstr(d, n), *s = vc_strdup(h ? h : "");
-    OPENSSL_free(h);
-    return s;
-}
-
 static char *obj_name(const ASN1_OBJECT *o)
 {
     char buf[128];
@@ -658,7 +651,7 @@ VCERT_API uint32_t VCERT_SignedInfoMem(void *h, mem_blk_t *sign, sign_info_resul
         CMS_SignerInfo_get0_signer_id(si, &keyid, &issuer, &serial);
         if (keyid) {
             id->type = 1;
-            id->fld1 = hex(ASN1_STRING_get0_data(keyid), ASN1_STRING_length(keyid));
+            id->fld1 = vc_hex(ASN1_STRING_get0_data(keyid), ASN1_STRING_length(keyid));
         } else {
             fill_issuer_serial(issuer, serial, (char **)&id->fld1, (char **)&id->fld2);
         }
@@ -701,7 +694,7 @@ static char *attr_text(X509_ATTRIBUTE *a)
     } else if (t) {
         unsigned char *der = NULL;
         int n = i2d_ASN1_TYPE(t, &der);
-        char *s = hex(der, n > 0 ? n : 0);
+        char *s = vc_hex(der, n > 0 ? n : 0);
         BIO_puts(b, s);
         free(s);
         OPENSSL_free(der);

@@ -227,6 +227,7 @@ char *vc_strdup(const char *s);
 /* Names and numbers as the library shows them. Results are malloc'ed. */
 char *vc_name(const X509_NAME *name);            /* "CN=...,O=..." */
 char *vc_serial(const ASN1_INTEGER *serial);     /* "0A:1B:2C" */
+char *vc_hex(const unsigned char *d, size_t n);   /* "0A:1B:2C" */
 char *vc_keyid(X509 *x);                         /* subject key identifier, hex pairs with ':' */
 uint32_t vc_time(const ASN1_TIME *t);            /* time_t */
 
