@@ -440,9 +440,8 @@ namespace CYRIBEX.Crypto.Elroro
             for (var t = 0; t < num; t++)
             {
                 Marshal.DestroyStructure(x, typeof(VcertInterop.policy_t));
-                // Casting to int truncates pointers above 2 GB in a 64-bit process. _Get uses long
-                // for the same step.
-                x = (IntPtr)((int) x + size);
+                // IntPtr arithmetic keeps the whole address in a 64-bit process, as _Get does.
+                x += size;
             }
             Marshal.FreeHGlobal(p);
         }

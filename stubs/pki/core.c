@@ -1010,14 +1010,14 @@ static void fill_crl(crl_t *out, X509_CRL *c)
     vc_out(&out->crlHash, md, mdlen);
 }
 
-/* A CRL fills a crl_t; a certificate fills a certificate_t when info asks for more than the CRL
- * fields, since a caller asking for CRL fields only has room for no more than a crl_t. */
+/* info tells the caller's buffer: a CRL fills a crl_t when info asks for no more than the CRL
+ * fields, a certificate fills a certificate_t when it asks for more. */
 VCERT_API uint32_t VCERT_ParseCert(void *h, mem_blk_t *enc, uint32_t info, void *out)
 {
     vcert_ctx *ctx = VC_CTX(h);
     if (!enc || !enc->data || enc->len <= 0 || !out)
         return VC_FAIL(ctx, VCERT_E_INVALID_PARAMETER, "Nothing to parse");
-    X509_CRL *c = read_crl(enc->data, enc->len);
+    X509_CRL *c = info <= CRL_F_ALL ? read_crl(enc->data, enc->len) : NULL;
     if (c) {
         fill_crl(out, c);
         X509_CRL_free(c);

@@ -375,7 +375,7 @@ static X509 *signer_cert(CMS_SignerInfo *si, STACK_OF(X509) *certs)
 
 /* One status a signer: its certificate (sent along, else from the session), its signature over
  * the data written through chain (signers without signed attributes fail), its key usage when
- * asked, and its chain. */
+ * asked, and its chain. With FLAG_VERIFY_MINSIGNS, a failed signer or fewer than minsigns fails. */
 static uint32_t check_signers(vcert_ctx *ctx, const verify_param_t *param, CMS_ContentInfo *cms,
                               BIO *chain, verify_result_t *res)
 {
@@ -412,6 +412,8 @@ static uint32_t check_signers(vcert_ctx *ctx, const verify_param_t *param, CMS_C
         if (st->status != VCERT_OK)
             rc = VCERT_W_ERROR;
     }
+    if ((flag & FLAG_VERIFY_MINSIGNS) && (n < param->minsigns || rc != VCERT_OK))
+        rc = VC_FAIL(ctx, VCERT_E_INSUFFICIENT_SIGNS, "Fewer valid signatures than the minimum asked");
     ERR_clear_error();
     sk_X509_pop_free(sent, X509_free);
     sk_X509_free(own);

@@ -59,6 +59,7 @@
 #define VCERT_E_FIND_SESSION            0xE0700081u
 #define VCERT_E_DECRYPT_FORMAT          0xE0700083u
 #define VCERT_E_ADD_OBJECT              0xE0700087u
+#define VCERT_E_INSUFFICIENT_SIGNS      0xE0700092u
 #define VCERT_E_REQ_NEW                 0xE0700098u
 #define VCERT_E_LOAD_PRIVATE_KEY        0xE070009Du
 

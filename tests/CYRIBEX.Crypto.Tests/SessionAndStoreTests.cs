@@ -118,6 +118,7 @@ namespace CYRIBEX.Crypto.Tests
                 Assert.Equal("CN=Test CA,O=CYRIBEX", crl.Issuer);
                 Assert.Equal(TestPki.Serial(data.Revoked), crl.RevCerts.Single().SerialNumber);
                 Assert.Equal(PkiErrorCode.VCERT_E_CRL_DAMAGED, Assert.Throws<PkiException>(() => csp.ParseCrl(data.User.RawData)).Error);
+                Assert.Equal(PkiErrorCode.VCERT_E_CERT_DAMAGED, Assert.Throws<PkiException>(() => csp.ParseCert(data.Crl)).Error);
             }
         }
     }

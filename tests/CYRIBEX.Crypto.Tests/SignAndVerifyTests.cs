@@ -40,6 +40,30 @@ namespace CYRIBEX.Crypto.Tests
         }
 
         [Fact]
+        public void PoliciesAreHandedToTheToolkitAndFreed()
+        {
+            using (var csp = data.Open())
+            {
+                var parameters = new VerifyParameters();
+                parameters.AddPolicy("1.2.643.100.113.1");
+                parameters.AddPolicy("1.2.643.100.113.2");
+                Assert.True(csp.VerifySignature(csp.Sign(Text, new SignParameters()), out _, parameters));
+            }
+        }
+
+        [Fact]
+        public void MinimumNumberOfSignaturesIsEnforced()
+        {
+            using (var csp = data.Open())
+            {
+                var signed = csp.Sign(Text, new SignParameters());
+                var two = new VerifyParameters { Flags = VerifyFlags.VerifyMinimumSigns, MinimumSignNumber = 2 };
+                Assert.Equal(PkiErrorCode.VCERT_E_INSUFFICIENT_SIGNS, Assert.Throws<PkiException>(() => csp.VerifySignature(signed, out _, two)).Error);
+                Assert.True(csp.VerifySignature(signed, out _, new VerifyParameters { Flags = VerifyFlags.VerifyMinimumSigns, MinimumSignNumber = 1 }));
+            }
+        }
+
+        [Fact]
         public void StreamsOfSeveralChunksSignAndVerify()
         {
             var profile = data.Profile();
