@@ -152,11 +152,14 @@ int vc_out(mem_blk_t *out, const void *data, size_t len)
     return 0;
 }
 
-int vc_out_bio(mem_blk_t *out, BIO *bio)
+char *vc_bio_text(BIO *b)
 {
+    BIO_write(b, "", 1);
     char *p;
-    long n = BIO_get_mem_data(bio, &p);
-    return vc_out(out, p, n > 0 ? (size_t)n : 0);
+    BIO_get_mem_data(b, &p);
+    char *s = strdup(p);
+    BIO_free(b);
+    return s;
 }
 
 /* ---------------------------------------------------------------- names and numbers */
@@ -165,12 +168,7 @@ char *vc_name(const X509_NAME *name)
 {
     BIO *b = BIO_new(BIO_s_mem());
     X509_NAME_print_ex(b, name, 0, XN_FLAG_RFC2253 & ~ASN1_STRFLGS_ESC_MSB);
-    BIO_write(b, "", 1);
-    char *p;
-    BIO_get_mem_data(b, &p);
-    char *s = strdup(p);
-    BIO_free(b);
-    return s;
+    return vc_bio_text(b);
 }
 
 char *vc_hex(const unsigned char *d, size_t n)

@@ -701,12 +701,7 @@ static char *attr_text(X509_ATTRIBUTE *a)
         free(s);
         OPENSSL_free(der);
     }
-    BIO_write(b, "", 1);
-    char *p;
-    BIO_get_mem_data(b, &p);
-    char *s = strdup(p);
-    BIO_free(b);
-    return s;
+    return vc_bio_text(b);
 }
 
 static void fill_pkcs7_signer(pkcs7_signer_t *out, CMS_SignerInfo *si)

@@ -221,8 +221,8 @@ uint32_t vc_error(vcert_ctx *ctx, uint32_t code, const char *file, unsigned line
 
 /* Copies len bytes into a malloc'ed block that VCERT_FreeMem releases. 0 on success. */
 int vc_out(mem_blk_t *out, const void *data, size_t len);
-/* Moves what a memory BIO holds into out. 0 on success. */
-int vc_out_bio(mem_blk_t *out, BIO *bio);
+/* What a memory BIO holds, as a malloc'ed string; frees the BIO. */
+char *vc_bio_text(BIO *b);
 char *vc_strdup(const char *s);
 
 /* Names and numbers as the library shows them. Results are malloc'ed. */
