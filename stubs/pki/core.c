@@ -69,6 +69,7 @@ static const struct { uint32_t code; const char *text; } error_texts[] = {
     { VCERT_E_FIND_SESSION, "Invalid session" },
     { VCERT_E_DECRYPT_FORMAT, "Invalid format of encrypted data" },
     { VCERT_E_ADD_OBJECT, "The certificate or CRL can't be added" },
+    { VCERT_E_INSUFFICIENT_SIGNS, "Not enough valid signatures" },
     { VCERT_E_REQ_NEW, "The certificate request can't be made" },
     { VCERT_E_LOAD_PRIVATE_KEY, "The private key can't be loaded" },
 };
