@@ -244,7 +244,7 @@ namespace CYRIBEX.Crypto
             out byte[] archiveBytes,
             out Dictionary<ICryPackageFile, byte[]> signatures)
         {
-            var zipFile = new Ionic.Zip.ZipFile();
+            using var zipFile = new Ionic.Zip.ZipFile();
             signatures = new Dictionary<ICryPackageFile, byte[]>();
             var signParameters = new SignParameters { Detached = true };
 

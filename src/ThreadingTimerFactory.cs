@@ -11,8 +11,8 @@ namespace CYRIBEX.Crypto
 
         public DateTime Now
         {
-            // Local time is used; a clock change shifts expiry computations in CspCache.
-            get { return DateTime.Now; }
+            // UTC, so that a clock change or daylight-saving shift leaves CspCache's expiry alone.
+            get { return DateTime.UtcNow; }
         }
     }
 }

@@ -314,6 +314,7 @@ namespace CYRIBEX.Crypto.Elroro
         // note that struct can contain unsafe pointers and this method will not clean it
         // thus fields fld1 and fld2 should be freed individually first - see above
         Marshal.DestroyStructure(p, typeof (VcertInterop.alt_certid_t));
+        Marshal.FreeCoTaskMem(p);
       }
     }
     #endregion

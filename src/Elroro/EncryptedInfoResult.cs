@@ -84,14 +84,14 @@ namespace CYRIBEX.Crypto.Elroro
             {
               throw new PkiOperationException(string.Format("Recipient error: {0}", peers[i].ErrorText));
             }
-            // Advances by the marshalled size of alt_certid_t, matching the layout of the native
-            // array.
-            p = (IntPtr)((Int64)p + Marshal.SizeOf(lRecipientPtr));
           }
           finally
           {
             Marshal.DestroyStructure(p, typeof(VcertInterop.alt_certid_t));
           }
+          // Advances by the marshalled size of alt_certid_t, matching the layout of the native
+          // array.
+          p = (IntPtr)((Int64)p + Marshal.SizeOf(lRecipientPtr));
         }
       }
       

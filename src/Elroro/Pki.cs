@@ -834,9 +834,8 @@ namespace CYRIBEX.Crypto.Elroro
                         ThrowIfFailed(interop.VCERT_StrSignUpdateMem(handle, ref param, ref sctx, ref inputBlock), "VCERT_StrSignUpdateMem");
                     }
                 }
-                // A short read is taken as end of stream. A Stream that returns fewer bytes before
-                // its real end stops the signing early and leaves the rest of the data unsigned.
-                if (bytes < buffer.Length)
+                // Only a read of zero bytes ends the stream; a short read may come before its end.
+                if (bytes <= 0)
                 {
                     break;
                 }
@@ -850,6 +849,7 @@ namespace CYRIBEX.Crypto.Elroro
             finally
             {
                 ReleaseVCertMemory(ref result);
+                SignParameters._Free(ref param);
             }
         }
 
@@ -999,9 +999,8 @@ namespace CYRIBEX.Crypto.Elroro
                         ThrowIfFailed(interop.VCERT_StrVerifyUpdateMem(handle, ref param, ref verCtx, ref inputBlock), "VCERT_StrVerifyUpdateMem");
                     }
                 }
-                // The loop ends on the first short read, as in SignStream, so a stream must fill
-                // the buffer on every read until its end.
-                if (bytes < buffer.Length)
+                // As in SignStream, only a read of zero bytes ends the stream.
+                if (bytes <= 0)
                 {
                     break;
                 }
@@ -1036,6 +1035,11 @@ namespace CYRIBEX.Crypto.Elroro
             finally
             {
                 ReleaseVCertMemory(ref signOutBlock);
+                if (result.signNum > 0)
+                {
+                    interop.VCERT_FreeVerifyResult(handle, ref result);
+                }
+                VerifyParameters._Free(ref param);
             }
         }
 
@@ -1230,7 +1234,7 @@ namespace CYRIBEX.Crypto.Elroro
                         CopyToOutput(result.data, result.len, outbuffer, output);
                         ReleaseVCertMemory(ref result);
                     }
-                    if (bytes < inbuffer.Length)
+                    if (bytes <= 0)
                     {
                         break;
                     }
@@ -1392,6 +1396,7 @@ namespace CYRIBEX.Crypto.Elroro
                         if (inputBlk.data != IntPtr.Zero)
                         {
                             Marshal.FreeHGlobal(inputBlk.data);
+                            inputBlk.data = IntPtr.Zero;
                         }
                     }
                 }
@@ -1428,21 +1433,29 @@ namespace CYRIBEX.Crypto.Elroro
                         if (inputBlk.data != IntPtr.Zero)
                         {
                             Marshal.FreeHGlobal(inputBlk.data);
+                            inputBlk.data = IntPtr.Zero;
                         }
                     }
                 }
                 
                 var result = new VcertInterop.decrypt_result_t();
                 var resultPtr = Marshal.AllocHGlobal(Marshal.SizeOf(result));
-                Marshal.StructureToPtr(result, resultPtr, false);
-                ThrowIfFailed(interop.VCERT_StrDecryptFinalMem(handle, ref param, ref sctx, resultPtr), "VCERT_StrDecryptFinalMem");
-
-                result = (VcertInterop.decrypt_result_t)Marshal.PtrToStructure(resultPtr, typeof(VcertInterop.decrypt_result_t));
-                decryptResult = new DecryptResult(ref result);
-                // The result is released only after DecryptResult has been built from it.
-                if (result.sender.fields != 0)
+                try
                 {
-                    interop.VCERT_FreeDecryptResult(handle, resultPtr);
+                    Marshal.StructureToPtr(result, resultPtr, false);
+                    ThrowIfFailed(interop.VCERT_StrDecryptFinalMem(handle, ref param, ref sctx, resultPtr), "VCERT_StrDecryptFinalMem");
+
+                    result = (VcertInterop.decrypt_result_t)Marshal.PtrToStructure(resultPtr, typeof(VcertInterop.decrypt_result_t));
+                    decryptResult = new DecryptResult(ref result);
+                    // The result is released only after DecryptResult has been built from it.
+                    if (result.sender.fields != 0)
+                    {
+                        interop.VCERT_FreeDecryptResult(handle, resultPtr);
+                    }
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(resultPtr);
                 }
             }
             finally

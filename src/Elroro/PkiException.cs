@@ -31,8 +31,7 @@ namespace CYRIBEX.Crypto.Elroro
             FileText = fileText;
             ErrorData = errorData;
             Function = function;
-            // ShortMessage is not written by GetObjectData, so after deserialization it is null
-            // even though the other fields come back.
+            // ShortMessage is not written by GetObjectData; deserialization computes it again.
             ShortMessage = MakeErrorMessage(errorCode, errorMessage, function);
         }
         /// <summary>
@@ -50,6 +49,7 @@ namespace CYRIBEX.Crypto.Elroro
             FileText = info.GetString("PkiFileText");
             ErrorData = info.GetString("PkiErrorData");
             Function = info.GetString("PkiFunction");
+            ShortMessage = MakeErrorMessage(Error, ErrorMessage, Function);
         }
         #endregion
 

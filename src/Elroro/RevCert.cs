@@ -302,12 +302,10 @@ namespace CYRIBEX.Crypto.Elroro
             {
                 var t = new VcertInterop.revcert_t();
                 ((RevCert)InnerList[i])._Fill(ref t);
-                // fDeleteOld is true, but the block comes straight from AllocHGlobal and holds no
-                // earlier structure for it to free.
-                Marshal.StructureToPtr(t, p, true);
-                // The int cast limits the address to 32 bits, so this only works in a 32-bit
-                // process.
-                p = (IntPtr)((int)p + size);
+                // fDeleteOld is false: the block comes straight from AllocHGlobal and holds no
+                // earlier structure to free.
+                Marshal.StructureToPtr(t, p, false);
+                p += size;
             }
             return buffer;
         }
@@ -322,7 +320,7 @@ namespace CYRIBEX.Crypto.Elroro
                 Marshal.DestroyStructure(x, typeof(VcertInterop.revcert_t));
                 // The pointer advances by the same structure size that _Get used, so the loop
                 // destroys the same elements it wrote.
-                x = (IntPtr)((int)x + size);
+                x += size;
             }
             Marshal.FreeHGlobal(p);
         }

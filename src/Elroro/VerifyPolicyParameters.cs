@@ -69,9 +69,8 @@ namespace CYRIBEX.Crypto.Elroro {
 			// The native side receives the structure's own marshalled size, so this must be set
 			// before the call and stay in step with the struct layout.
 			param.size = Marshal.SizeOf(param);
-			param.flag = 0;
-			// Only NoTimeCheck reaches the native flag word; the value stored through Flags is
-			// never copied into param.
+			// The value stored through Flags, with NoTimeCheck added when it is set.
+			param.flag = (uint)flags;
 			if (NoTimeCheck) param.flag |= (uint)VcertInterop.VerifyPolicyParameterFlags.NoTimeCheck;
 
 			// The policy and EKU buffers allocated here belong to param until _Free releases them.

@@ -39,6 +39,22 @@ namespace CYRIBEX.Crypto.Tests
         }
 
         [Fact]
+        public void StreamsReadUnevenlyOrFailingMidwayAreHandled()
+        {
+            var payload = new byte[3 * 4096 + 123];
+            new Random(7).NextBytes(payload);
+            using (var pki = Pki.Initialize(PkiType.RSA, data.Profile()))
+            {
+                var encrypted = new MemoryStream();
+                pki.EncryptStream(For(new Certificate { SerialNumber = TestPki.Serial(data.User) }), new UnevenStream(payload) { Chunk = 1000 }, encrypted);
+                Assert.Equal(payload, pki.DecryptMemory(new DecryptParameters(), encrypted.ToArray()));
+                // The second read is the first after the message's head.
+                var failing = new UnevenStream(encrypted.ToArray()) { FailingRead = 2 };
+                Assert.Throws<IOException>(() => pki.DecryptStream(new DecryptParameters(), failing, new MemoryStream()));
+            }
+        }
+
+        [Fact]
         public void MessageNamesItsSenderAndRecipient()
         {
             byte[] encrypted;

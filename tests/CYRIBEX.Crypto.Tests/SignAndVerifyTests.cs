@@ -78,6 +78,11 @@ namespace CYRIBEX.Crypto.Tests
                 var attached = pki.SignStream(new SignParameters(), new MemoryStream(content), null);
                 Assert.True(pki.VerifyStream(new VerifyParameters { DeleteSignature = true }, new MemoryStream(attached), null, out var back, out _));
                 Assert.Equal(content, back);
+
+                // Reads shorter than a chunk before the end still take in the whole stream.
+                var uneven = pki.SignStream(new SignParameters(), new UnevenStream(content) { Chunk = 1000 }, null);
+                Assert.True(pki.VerifyStream(new VerifyParameters { DeleteSignature = true }, new UnevenStream(uneven) { Chunk = 1000 }, null, out back, out _));
+                Assert.Equal(content, back);
             }
         }
 

@@ -89,4 +89,23 @@ namespace CYRIBEX.Crypto.Tests
             return ElroroCryptoProvider.FormatSerialNumber(certificate.SerialNumber);
         }
     }
+
+    /// <summary>
+    /// A stream over the given bytes that hands out at most Chunk bytes a read, as a network stream
+    /// may, and throws an IOException on read number FailingRead.
+    /// </summary>
+    public sealed class UnevenStream : MemoryStream
+    {
+        public int Chunk = int.MaxValue, FailingRead;
+        private int reads;
+
+        public UnevenStream(byte[] data) : base(data) { }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            if (++reads == FailingRead)
+                throw new IOException("read failed");
+            return base.Read(buffer, offset, Math.Min(count, Chunk));
+        }
+    }
 }
