@@ -37,7 +37,7 @@ namespace CYRIBEX.Crypto.Elroro
         if (value == null)
           throw new ArgumentNullException("Issuer");
         this.issuer = value;
-        this.fields |= 0x0002;
+        this.fields |= VcertInterop.FIELD_CRL_ISSUER;
       }
     }
 
@@ -53,7 +53,7 @@ namespace CYRIBEX.Crypto.Elroro
         if (value == 0)
           throw new ArgumentNullException("Number");
         this.number = value;
-        this.fields |= 0x0008;
+        this.fields |= VcertInterop.FIELD_CRL_NUMBER;
       }
     }
 
@@ -99,7 +99,7 @@ namespace CYRIBEX.Crypto.Elroro
         if (value == null)
           throw new ArgumentNullException("EncodedCrl");
         this.crlEncoded = (Byte[])value.Clone();
-        this.fields |= 0x0020;
+        this.fields |= VcertInterop.FIELD_CRL_CRLENCODED;
       }
     }
 
@@ -120,7 +120,7 @@ namespace CYRIBEX.Crypto.Elroro
         if (value == null)
           throw new ArgumentNullException("CrlHash");
         this.crlHash = (Byte[])value.Clone();
-        this.fields |= 0x0040;
+        this.fields |= VcertInterop.FIELD_CRL_CRLHASH;
       }
     }
 
@@ -167,7 +167,7 @@ namespace CYRIBEX.Crypto.Elroro
         {
           VcertInterop.revcert_t rc = (VcertInterop.revcert_t)Marshal.PtrToStructure(p, typeof(VcertInterop.revcert_t));
           revcerts.Add(new RevCert(rc));
-          p = (IntPtr)((Int64)p + Marshal.SizeOf(rc));
+          p += Marshal.SizeOf(rc);
         }
       }
 
@@ -202,19 +202,19 @@ namespace CYRIBEX.Crypto.Elroro
       // sends bits that match the fields it fills.
       uint fields = 0;
       if (issuer != null && issuer.Length > 0)
-        fields |= 0x0001;
+        fields |= VcertInterop.FIELD_CRL_ISSUER;
       if (lastUpdate != DateTime.MinValue)
-        fields |= 0x0002;
+        fields |= VcertInterop.FIELD_CRL_LASTUPDATE;
       if (nextUpdate != DateTime.MinValue)
-        fields |= 0x0004;
+        fields |= VcertInterop.FIELD_CRL_NEXTUPDATE;
       if (number != 0)
-        fields |= 0x0008;
+        fields |= VcertInterop.FIELD_CRL_NUMBER;
       if (revcerts != null && revcerts.Count > 0)
-        fields |= 0x0010;
+        fields |= VcertInterop.FIELD_CRL_REVOKED;
       if (this.crlEncoded != null && this.crlEncoded.Length != 0)
-        fields |= 0x0020;
+        fields |= VcertInterop.FIELD_CRL_CRLENCODED;
       if (this.crlHash != null && this.crlHash.Length > 0)
-        fields |= 0x0040;
+        fields |= VcertInterop.FIELD_CRL_CRLHASH;
       return fields;
     }
 

@@ -28,7 +28,7 @@ namespace CYRIBEX.Crypto.Elroro
     {
       param.flag = 0;
       if ((Flags & DecryptFlags.NoCache) != 0)
-        param.flag |= 2;
+        param.flag |= VcertInterop.FLAG_DECRYPT_NOCACHE;
 
       param.info = 0;
       param.mycert = IntPtr.Zero;
@@ -41,11 +41,11 @@ namespace CYRIBEX.Crypto.Elroro
       param.flag = 0;
       if ((Flags & DecryptFlags.NoCache) != 0)
       {
-        param.flag |= 2;
+        param.flag |= VcertInterop.FLAG_DECRYPT_NOCACHE;
       }
 
-      // 524287 is 0x7FFFF, all nineteen low bits set, which requests every information item.
-      param.info = needInfo ? 524287u : 0u;
+      // FIELD_ALL requests every information item.
+      param.info = needInfo ? (uint)VcertInterop.FIELD_ALL : 0u;
 
       param.mycert = IntPtr.Zero;
 

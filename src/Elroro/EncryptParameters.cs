@@ -61,23 +61,22 @@ namespace CYRIBEX.Crypto.Elroro
     {
       param.mycert = IntPtr.Zero;
 
-      // Flag bits: 1 PKCS#7, 4 remote, 8 selection UI, 64 no cache.
       param.flag = 0;
       if (Pkcs7)
       {
-        param.flag |= 1;
+        param.flag |= VcertInterop.FLAG_PKCS7;
       }
       if ((Flags & EncryptFlags.EncryptRemote) != 0)
       {
-        param.flag |= 4;
+        param.flag |= VcertInterop.FLAG_ENCRYPT_REMOTE;
       }
       if ((Flags & EncryptFlags.EncryptSelectUi) != 0)
       {
-        param.flag |= 8;
+        param.flag |= VcertInterop.FLAG_ENCRYPT_SELECTUI;
       }
       if ((Flags & EncryptFlags.NoCache) != 0)
       {
-        param.flag |= 64;
+        param.flag |= VcertInterop.FLAG_ENCRYPT_NOCACHE;
       }
 
       // With no receivers, returns false before any memory is allocated.
@@ -109,7 +108,7 @@ namespace CYRIBEX.Crypto.Elroro
         }
 
         Marshal.StructureToPtr(ci, ptr, false);
-        ptr = new IntPtr(ptr.ToInt64() + size);
+        ptr += size;
       }
 
 

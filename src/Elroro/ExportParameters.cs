@@ -38,22 +38,20 @@ namespace CYRIBEX.Crypto.Elroro
       switch (Type)
       {
         case ExportObjectType.NewRequest:
-          param.flag |= 4;
+          param.flag |= VcertInterop.FLAG_EXPORT_NEWREQUEST;
           break;
         case ExportObjectType.RevocationRequest:
-          param.flag |= 8;
+          param.flag |= VcertInterop.FLAG_EXPORT_REVREQUEST;
           break;
         default:
           return false;
       }
-      // Option bits: 1 show UI, 2 DER encoding, 16 back up the key; 4 and 8 select the request
-      // type.
       if (ShowUI)
-        param.flag |= 1;
+        param.flag |= VcertInterop.FLAG_EXPORT_UI;
       if (UseDER)
-        param.flag |= 2;
+        param.flag |= VcertInterop.FLAG_EXPORT_ASN1;
       if (BackupKey)
-        param.flag |= 16;
+        param.flag |= VcertInterop.FLAG_EXPORT_BACKUPKEY;
 
       param.mycert = IntPtr.Zero;
       return true;

@@ -32,12 +32,12 @@ namespace CYRIBEX.Crypto.Elroro {
     internal void _Fill(ref VcertInterop.find_param_t param) {
       param.mycert = IntPtr.Zero;
       param.flag = 0;
-      if ((Flags & FindFlags.FindMy) != 0) param.flag |= 1;
-      if ((Flags & FindFlags.FindRemote) != 0) param.flag |= 4;
-      if ((Flags & FindFlags.FindSelectUi) != 0) param.flag |= 8;
-      if ((Flags & FindFlags.NoTimeCheck) != 0) param.flag |= 16;
-      if ((Flags & FindFlags.NoVerify) != 0) param.flag |= 32;
-      if ((Flags & FindFlags.NoCache) != 0) param.flag |= 64;
+      if ((Flags & FindFlags.FindMy) != 0) param.flag |= VcertInterop.FLAG_FIND_MY;
+      if ((Flags & FindFlags.FindRemote) != 0) param.flag |= VcertInterop.FLAG_FIND_REMOTE;
+      if ((Flags & FindFlags.FindSelectUi) != 0) param.flag |= VcertInterop.FLAG_FIND_SELECTUI;
+      if ((Flags & FindFlags.NoTimeCheck) != 0) param.flag |= VcertInterop.FLAG_FIND_NOTIMECHECK;
+      if ((Flags & FindFlags.NoVerify) != 0) param.flag |= VcertInterop.FLAG_FIND_NOVERIFY;
+      if ((Flags & FindFlags.NoCache) != 0) param.flag |= VcertInterop.FLAG_FIND_NOCACHE;
 
       param.certTemplate = new VcertInterop.certificate_t();
       try {
@@ -47,7 +47,7 @@ namespace CYRIBEX.Crypto.Elroro {
         // exception kept as the inner one.
         throw new ArgumentException("specified parameter is invalid", nameof(param), e);
       }//catch
-      param.info = 0x7FFFF;
+      param.info = (uint)VcertInterop.FIELD_ALL;
     }//_Fill
 
     /// <summary>

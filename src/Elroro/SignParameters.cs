@@ -45,12 +45,10 @@ namespace CYRIBEX.Crypto.Elroro
             // here.
             param.mycert = IntPtr.Zero;
             param.flag = 0;
-            // Bit values sent to the native call are Pkcs7 = 1, Detached = 2, SendCertificate = 8
-            // and SendChain = 16. For example, Pkcs7 with SendChain gives 17.
-            if (Pkcs7) param.flag |= 1u;
-            if (Detached) param.flag |= 2u;
-            if (SendCertificate) param.flag |= 8u;
-            if (SendChain) param.flag |= 16u;
+            if (Pkcs7) param.flag |= VcertInterop.FLAG_PKCS7;
+            if (Detached) param.flag |= VcertInterop.FLAG_DETACHED;
+            if (SendCertificate) param.flag |= VcertInterop.FLAG_SIGN_SENDCERT;
+            if (SendChain) param.flag |= VcertInterop.FLAG_SIGN_SENDCHAIN;
             // This always returns true.
             return true;
         }

@@ -132,7 +132,7 @@ namespace CYRIBEX.Crypto.Elroro {
 			param.nSignToDelete = signToDelete;
 			param.minsigns = minSigns;
 			// The info mask is fixed and does not depend on any property.
-			param.info = 0x7FFFF;
+			param.info = (uint)VcertInterop.FIELD_ALL;
 			param.mycert = IntPtr.Zero;
 
 			return true;
