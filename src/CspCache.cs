@@ -157,12 +157,12 @@ namespace CYRIBEX.Crypto
                 timer.Change(TimeSpan.FromMilliseconds(-1));
                 return;
             }
-            var selectFunc = items.Min(x => x.LastAccess);
-            var dif = maxAge - (timerFactory.Now - selectFunc);
+            var oldestAccess = items.Min(x => x.LastAccess);
+            var delay = maxAge - (timerFactory.Now - oldestAccess);
             // An overdue item gives a negative delay, which is clamped to zero so Clean runs at
             // once.
-            if (dif < TimeSpan.Zero) dif = TimeSpan.Zero;
-            timer.Change(dif);
+            if (delay < TimeSpan.Zero) delay = TimeSpan.Zero;
+            timer.Change(delay);
         }
 
         private void Clean()

@@ -495,30 +495,26 @@ namespace CYRIBEX.Crypto
         public XmlRequest CreateXmlRequest()
         {
             var certificate = GetHeadCertificate();
-            var bytes = _pki.CreateXmlRequest(certificate);
-
-            return bytes;
+            return _pki.CreateXmlRequest(certificate);
         }
 
         public byte[] CreatePkcsRequest() => _pki.CreatePkcsRequest();
 
         public EncryptedInfoResult GetEncryptedInfo(byte[] cryContent)
         {
-            var encryptedInfo = _pki.EncryptedMemoryInfo(cryContent);
-            return encryptedInfo;
+            return _pki.EncryptedMemoryInfo(cryContent);
         }
 
         public SignedInfoResult GetSignedInfo(byte[] cryContent)
         {
-            var signedInfo = _pki.SignedInfoMem(cryContent);
-            return signedInfo;
+            return _pki.SignedInfoMem(cryContent);
         }
 
         public Certificate FindEncryptionCertificate(string keyIdentifier)
         {
             return _pki.FindCertificates(new FindParameters
                 {
-                    Template = new Certificate { KeyUsage = new KeyUsageExtension(8u), KeyIdentifier = keyIdentifier }
+                    Template = new Certificate { KeyUsage = new KeyUsageExtension((uint)KeyUsages.dataEncipherment), KeyIdentifier = keyIdentifier }
                 })
                 .FirstOrDefault();
         }
@@ -537,12 +533,12 @@ namespace CYRIBEX.Crypto
 
         public Certificate ParseCert(byte[] data)
         {
-            return _pki.ParseCertificate(data, 524287u);
+            return _pki.ParseCertificate(data, (uint)FieldFlags.FIELD_ALL);
         }
 
         public Crl ParseCrl(byte[] data)
         {
-            return _pki.ParseCrl(data, 127u);
+            return _pki.ParseCrl(data, (uint)FieldFlags.FIELD_CRL_ALL);
         }
 
         public Pkcs7InfoResult Pkcs7Info(byte[] data)

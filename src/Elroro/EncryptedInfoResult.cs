@@ -75,11 +75,11 @@ namespace CYRIBEX.Crypto.Elroro
         IntPtr p = eir.recipients;
         for (int i = 0; i < eir.recipients_num; i++)
         {
-          VcertInterop.alt_certid_t lRecipientPtr = new VcertInterop.alt_certid_t();
-          Marshal.PtrToStructure(p, lRecipientPtr);
+          VcertInterop.alt_certid_t recipient = new VcertInterop.alt_certid_t();
+          Marshal.PtrToStructure(p, recipient);
           try
           {
-            peers[i] = new CertificateId(lRecipientPtr);
+            peers[i] = new CertificateId(recipient);
             if (peers[i].Error)
             {
               throw new PkiOperationException(string.Format("Recipient error: {0}", peers[i].ErrorText));
@@ -91,7 +91,7 @@ namespace CYRIBEX.Crypto.Elroro
           }
           // Advances by the marshalled size of alt_certid_t, matching the layout of the native
           // array.
-          p = (IntPtr)((Int64)p + Marshal.SizeOf(lRecipientPtr));
+          p += Marshal.SizeOf(recipient);
         }
       }
       

@@ -79,7 +79,7 @@ namespace CYRIBEX.Crypto.Elroro {
     }
 
     public IEnumerator<ExtendedKeyUsage> GetEnumerator() {
-      return (IEnumerator<ExtendedKeyUsage>)innerList.GetEnumerator();  
+      return innerList.GetEnumerator();  
     }//GetEnumerator
 
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() {

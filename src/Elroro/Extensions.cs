@@ -210,7 +210,7 @@ namespace CYRIBEX.Crypto.Elroro {
     }//this
 
     public IEnumerator<Extension> GetEnumerator() {
-      return (IEnumerator<Extension>)innerList.GetEnumerator();
+      return innerList.GetEnumerator();
     }//GetEnumerator
 
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() {

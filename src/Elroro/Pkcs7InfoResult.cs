@@ -62,10 +62,8 @@ namespace CYRIBEX.Crypto.Elroro {
         // of one struct.
         IntPtr sptr = pir.signers;
         for (uint i = 0; i < _signers_num; i++) {
-          VcertInterop.pkcs7_signer_t ss =
-            new VcertInterop.pkcs7_signer_t();
           VcertInterop.pkcs7_signer_t ps =
-            (VcertInterop.pkcs7_signer_t) Marshal.PtrToStructure(sptr, ss.GetType());
+            (VcertInterop.pkcs7_signer_t) Marshal.PtrToStructure(sptr, typeof(VcertInterop.pkcs7_signer_t));
           _signers[i] = new Pkcs7Signer(ref ps);
 
           sptr += Marshal.SizeOf(ps);
@@ -76,11 +74,9 @@ namespace CYRIBEX.Crypto.Elroro {
         _recipients = new Pkcs7Recipient[_recipients_num];
 
         IntPtr rptr = pir.recipients;
-        for (int j = 0; j < (int)_recipients_num; j++) {
-          VcertInterop.pkcs7_recipient_t sr =
-            new VcertInterop.pkcs7_recipient_t();
+        for (int j = 0; j < _recipients_num; j++) {
           VcertInterop.pkcs7_recipient_t ps =
-            (VcertInterop.pkcs7_recipient_t) Marshal.PtrToStructure(rptr, sr.GetType());
+            (VcertInterop.pkcs7_recipient_t) Marshal.PtrToStructure(rptr, typeof(VcertInterop.pkcs7_recipient_t));
           _recipients[j] = new Pkcs7Recipient(ref ps);
 
           rptr += Marshal.SizeOf(ps);

@@ -633,11 +633,11 @@ namespace CYRIBEX.Crypto.Elroro
                 throw new ArgumentNullException("buffer");
             }
             VerifyObjectDisposed();
-            // Flag 2 is always set; setActive adds flag 8.
-            var flags = 2;
+            // The certificate flag is always set; setActive adds the own-certificate flag.
+            var flags = VcertInterop.FLAG_IMPORT_CERTIFICATE;
             if (setActive)
             {
-                flags |= 8;
+                flags |= VcertInterop.FLAG_IMPORT_MY_CERTIFICATE;
             }
             Import(buffer, flags);
 
@@ -676,8 +676,7 @@ namespace CYRIBEX.Crypto.Elroro
                 throw new ArgumentNullException("buffer");
             }
             VerifyObjectDisposed();
-            var VCERT_IMPORT_FLAG_SAVE = 16;
-            Import(buffer, VCERT_IMPORT_FLAG_SAVE);
+            Import(buffer, VcertInterop.FLAG_IMPORT_UPDATE);
         }
 
         private void Import(byte[] buffer, int flags)
@@ -1087,15 +1086,14 @@ namespace CYRIBEX.Crypto.Elroro
             {
                 // The signature block is owned by the toolkit and is released in the finally
                 // block.
-                VcertInterop.mem_blk_t signBlk = new VcertInterop.mem_blk_t();//result
+                VcertInterop.mem_blk_t signBlk = new VcertInterop.mem_blk_t();
                 // A zero certificate pointer is passed to the toolkit, so it chooses the
                 // certificate itself.
                 IntPtr cert = IntPtr.Zero;
                 try
                 {
                     ThrowIfFailed(interop.VCERT_SignHashMem(handle, cert, ref inputBlk, ref signBlk), "VCERT_SignHashMem");
-                    var signature = CopyFromUnmanagedMemory(ref signBlk);
-                    return signature;
+                    return CopyFromUnmanagedMemory(ref signBlk);
                 }
                 finally
                 {
@@ -1125,8 +1123,7 @@ namespace CYRIBEX.Crypto.Elroro
                 {
                     ThrowIfFailed(interop.VCERT_AttachSignMem(handle, ref inputBlk, ref signBlk, ref result), "VCERT_AttachSignMem");
                 }
-                var res = CopyFromUnmanagedMemory(ref result);
-                return res;
+                return CopyFromUnmanagedMemory(ref result);
             }
             finally
             {
@@ -1168,8 +1165,7 @@ namespace CYRIBEX.Crypto.Elroro
                 try
                 {
                     ThrowIfFailed(interop.VCERT_EncryptMem(handle, ref param, ref inputBlk, ref result), "VCERT_EncryptMem");
-                    var buffer = CopyFromUnmanagedMemory(ref result);
-                    return buffer;
+                    return CopyFromUnmanagedMemory(ref result);
                 }
                 finally
                 {
@@ -1656,8 +1652,7 @@ namespace CYRIBEX.Crypto.Elroro
             try
             {
                 ThrowIfFailed(interop.VCERT_ExportMem(handle, ref param, ref block), "VCERT_ExportMem");
-                var data = CopyFromUnmanagedMemory(ref block);
-                return data;
+                return CopyFromUnmanagedMemory(ref block);
             }
             finally
             {
@@ -1685,8 +1680,7 @@ namespace CYRIBEX.Crypto.Elroro
             {
                 ThrowIfFailed(interop.VCERT_CreateXmlRequest(handle, 0 /*reserved*/, ref certInfo, out block), "VCERT_CreateXmlRequest");
                 var data = CopyFromUnmanagedMemory(ref block);
-                var request = new XmlRequest(data);
-                return request;
+                return new XmlRequest(data);
             }
             finally
             {

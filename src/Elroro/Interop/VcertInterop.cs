@@ -286,7 +286,7 @@ namespace CYRIBEX.Crypto.Elroro.Interop
         internal const uint FLAG_PKCS7_INFO_TYPE_SIGNED = 0x00000002;
         internal const uint FLAG_PKCS7_INFO_TYPE_ENVELOPED = 0x00000004;
         internal const uint FLAG_PKCS7_INFO_TYPE_DETACHED = 0x00000008;
-        #endregion None
+        #endregion
 
         #region XXX VCERT_CTRL_H
         /// <summary>
@@ -296,7 +296,7 @@ namespace CYRIBEX.Crypto.Elroro.Interop
         internal const int VCERT_CMD_UPDATECRLS = 2;
         internal const int VCERT_CMD_SETAUTHDATA = 3;
         internal const int VCERT_CMD_UPDATECRLSCRIT = 4;
-        #endregion None
+        #endregion
 
         #region IDs
         /// <summary>
@@ -317,7 +317,7 @@ namespace CYRIBEX.Crypto.Elroro.Interop
             ByCertHash = 0x02,
             ByAlias = 0x03
         }
-        #endregion None
+        #endregion
 
         #region FUNCTIONS
         /// <summary>
@@ -330,7 +330,7 @@ namespace CYRIBEX.Crypto.Elroro.Interop
         internal const int CRSRV_FUNC_ADDCERT = 0x04;
         internal const int CRSRV_FUNC_ADDCRL = 0x05;
         internal const int CRSRV_FUNC_RESIGN = 0x06;
-        #endregion None
+        #endregion
 
         #region XXX VCERT_H
         /// <summary>
@@ -552,7 +552,7 @@ namespace CYRIBEX.Crypto.Elroro.Interop
             return (UInt32)((UInt64)(dt.ToFileTimeUtc() - 116444736000000000) / 10000000);
         }
 
-        #endregion None
+        #endregion
 
         #region XXX VCERT_EXTS_H : extension_t, policy_t, policy_tt, 
 
