@@ -825,18 +825,15 @@ namespace CYRIBEX.Crypto.Elroro
             while (true)
             {
                 var bytes = stream.Read(buffer, 0, buffer.Length);
-                if (bytes > 0)
-                {
-                    VcertInterop.mem_blk_t inputBlock;
-                    using (CopyToUnmanagedMemory(buffer, bytes, out inputBlock))
-                    {
-                        ThrowIfFailed(interop.VCERT_StrSignUpdateMem(handle, ref param, ref sctx, ref inputBlock), "VCERT_StrSignUpdateMem");
-                    }
-                }
                 // Only a read of zero bytes ends the stream; a short read may come before its end.
                 if (bytes <= 0)
                 {
                     break;
+                }
+                VcertInterop.mem_blk_t inputBlock;
+                using (CopyToUnmanagedMemory(buffer, bytes, out inputBlock))
+                {
+                    ThrowIfFailed(interop.VCERT_StrSignUpdateMem(handle, ref param, ref sctx, ref inputBlock), "VCERT_StrSignUpdateMem");
                 }
             }
             var result = new VcertInterop.mem_blk_t();
@@ -990,18 +987,15 @@ namespace CYRIBEX.Crypto.Elroro
             while (true)
             {
                 var bytes = stream.Read(buffer, 0, buffer.Length);
-                if (bytes > 0)
-                {
-                    VcertInterop.mem_blk_t inputBlock;
-                    using (CopyToUnmanagedMemory(buffer, bytes, out inputBlock))
-                    {
-                        ThrowIfFailed(interop.VCERT_StrVerifyUpdateMem(handle, ref param, ref verCtx, ref inputBlock), "VCERT_StrVerifyUpdateMem");
-                    }
-                }
                 // As in SignStream, only a read of zero bytes ends the stream.
                 if (bytes <= 0)
                 {
                     break;
+                }
+                VcertInterop.mem_blk_t inputBlock;
+                using (CopyToUnmanagedMemory(buffer, bytes, out inputBlock))
+                {
+                    ThrowIfFailed(interop.VCERT_StrVerifyUpdateMem(handle, ref param, ref verCtx, ref inputBlock), "VCERT_StrVerifyUpdateMem");
                 }
             }
             VcertInterop.mem_blk_t signOutBlock = new VcertInterop.mem_blk_t();
@@ -1217,23 +1211,20 @@ namespace CYRIBEX.Crypto.Elroro
                 while (true)
                 {
                     var bytes = input.Read(inbuffer, 0, inbuffer.Length);
-                    if (bytes > 0)
-                    {
-                        VcertInterop.mem_blk_t inputBlk;
-                        using (CopyToUnmanagedMemory(inbuffer, bytes, out inputBlk))
-                        {
-                            ThrowIfFailed(interop.VCERT_StrEncryptUpdateMem(handle, ref param, ref ectx, ref inputBlk, ref result), "VCERT_StrEncryptUpdateMem");
-                        }
-                        // Each update may return output. It is written to the stream and freed
-                        // before the next chunk, so native memory never holds more than one
-                        // chunk's output.
-                        CopyToOutput(result.data, result.len, outbuffer, output);
-                        ReleaseVCertMemory(ref result);
-                    }
                     if (bytes <= 0)
                     {
                         break;
                     }
+                    VcertInterop.mem_blk_t inputBlk;
+                    using (CopyToUnmanagedMemory(inbuffer, bytes, out inputBlk))
+                    {
+                        ThrowIfFailed(interop.VCERT_StrEncryptUpdateMem(handle, ref param, ref ectx, ref inputBlk, ref result), "VCERT_StrEncryptUpdateMem");
+                    }
+                    // Each update may return output. It is written to the stream and freed
+                    // before the next chunk, so native memory never holds more than one
+                    // chunk's output.
+                    CopyToOutput(result.data, result.len, outbuffer, output);
+                    ReleaseVCertMemory(ref result);
                 }
 
                 // The final call flushes the remaining ciphertext into the same result block. That
