@@ -423,7 +423,7 @@ namespace CYRIBEX.Crypto.Elroro
                 Marshal.StructureToPtr(t, p, false);
                 // The pointer moves forward by exactly one structure size, so the layout matches
                 // what _Free walks through.
-                p = (IntPtr)((long)p + size);
+                p += size;
             }
             return buffer;
         }
